@@ -1,0 +1,5 @@
+using Tobii.XR.Common;
+
+namespace Tobii.Ocumen.IO
+{
+} /// namespace Tobii.Ocumen.IO

@@ -1,0 +1,30 @@
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace Tobii.Ocumen.Recording
+{
+    public class TobiiRecordingToggler : MonoBehaviour
+    {
+        [SerializeField]
+        private TobiiRecordingManager recordingManager;
+        [SerializeField]
+        private Key toggleRecordingKey = Key.Space;
+
+        private void Update()
+        {
+            // Keyboard.current is null when no keyboard is connected, and the toggler also needs a
+            // recordingManager assigned.
+            if (Keyboard.current[toggleRecordingKey].wasPressedThisFrame)
+            {
+                if (recordingManager.IsRecording)
+                {
+                    recordingManager.StopRecording();
+                }
+                else
+                {
+                    recordingManager.StartRecording();
+                }
+            }
+        }
+    }
+}
