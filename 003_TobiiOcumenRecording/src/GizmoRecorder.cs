@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Tobii.Ocumen.IO;
-using Tobii.Ocumen.Tracker;
 using Tobii.XR.Common;
 using UnityEngine;
 

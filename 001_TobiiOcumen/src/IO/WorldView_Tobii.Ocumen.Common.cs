@@ -22,7 +22,7 @@ namespace Tobii.Ocumen.IO
         public static WorldView ForUser(UInt64 user) {
             var w = new WorldView();
             var err = world_view_for_user(ref w._context, user);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
             return w;
@@ -34,7 +34,7 @@ namespace Tobii.Ocumen.IO
             // The context is passed by ref so native code can update it on destroy. A failing
             // destroy throws out of Dispose.
             var err = world_view_destroy(ref _context);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -44,7 +44,7 @@ namespace Tobii.Ocumen.IO
         /// </summary>
         public void ScrubTo(IntPtr reader, Int64 time) {
             var err = world_view_scrub_to(_context, reader, time);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }

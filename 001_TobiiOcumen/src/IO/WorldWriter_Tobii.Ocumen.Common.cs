@@ -22,7 +22,7 @@ namespace Tobii.Ocumen.IO
         public static WorldWriter FromUri(string uri) {
             var w = new WorldWriter();
             var err = world_writer_from_uri(ref w._context, uri);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
             return w;
@@ -35,7 +35,7 @@ namespace Tobii.Ocumen.IO
         public static WorldWriter FromCallback(DataCallback callback) {
             var w = new WorldWriter();
             var err = world_writer_from_callback(ref w._context, callback);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
             return w;
@@ -45,7 +45,7 @@ namespace Tobii.Ocumen.IO
 
         public void Dispose() {
             var err = world_writer_destroy(ref _context);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -55,7 +55,7 @@ namespace Tobii.Ocumen.IO
         /// </summary>
         public void HandleIo() {
             var err = world_writer_handle_io(_context);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -65,7 +65,7 @@ namespace Tobii.Ocumen.IO
         /// </summary>
         public void Flush() {
             var err = world_writer_flush(_context);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -76,42 +76,42 @@ namespace Tobii.Ocumen.IO
         /// </summary>
         public void FrameNumber(UserAtTime user, ref UInt32 data) {
             var err = world_writer_frame_number(_context, user, ref data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
 
         public void HeadsetCamera(UserAtTime user, ref CameraPose data) {
             var err = world_writer_headset_camera(_context, user, ref data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
 
         public void HeadsetViews(UserAtTime user, ref StereoViews data) {
             var err = world_writer_headset_views(_context, user, ref data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
 
         public void HeadsetProjections(UserAtTime user, ref StereoProjections data) {
             var err = world_writer_headset_projections(_context, user, ref data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
 
         public void GazeCombined(UserAtTime user, ref CombinedGaze data) {
             var err = world_writer_gaze_combined(_context, user, ref data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
 
         public void GazeBinocular(UserAtTime user, ref BinocularGaze data) {
             var err = world_writer_gaze_binocular(_context, user, ref data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -119,35 +119,35 @@ namespace Tobii.Ocumen.IO
 
         public void GazeEyeTrackerDeviceTime(UserAtTime user, ref EyeTrackerDeviceTimestamp data) {
             var err = world_writer_gaze_eye_tracker_device_time(_context, user, ref data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
 
         public void GazeConvergenceDistance(UserAtTime user, ref ConvergenceDistance data) {
             var err = world_writer_gaze_convergence_distance(_context, user, ref data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
 
         public void GazePositionGuide(UserAtTime user, ref PositionGuide data) {
             var err = world_writer_gaze_position_guide(_context, user, ref data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
 
         public void GazePupilSizeAbsolute(UserAtTime user, ref PupilSizeAbsolute data) {
             var err = world_writer_gaze_pupil_size_absolute(_context, user, ref data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
 
         public void GazeEntrancePupil(UserAtTime user, ref EntrancePupilData data) {
             var err = world_writer_gaze_entrance_pupil(_context, user, ref data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -157,7 +157,7 @@ namespace Tobii.Ocumen.IO
         /// </summary>
         public void InstanceLifetime(UserAtTime user, SliceInstanceLifetime slice) {
             var err = world_writer_instance_lifetime(_context, user, slice);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -176,7 +176,7 @@ namespace Tobii.Ocumen.IO
 
         public void ObjectPoses(UserAtTime user, SliceObjectPose slice) {
             var err = world_writer_object_poses(_context, user, slice);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -191,7 +191,7 @@ namespace Tobii.Ocumen.IO
 
         public void ObjectMeshes(UserAtTime user, SliceObjectMesh slice) {
             var err = world_writer_object_meshes(_context, user, slice);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -209,7 +209,7 @@ namespace Tobii.Ocumen.IO
         /// </summary>
         public void MeshData(UserAtTime user, UInt64 mesh, SliceVector3f32 vertices, Slicei32 indices) {
             var err = world_writer_mesh_data(_context, user, mesh, vertices, indices);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -224,14 +224,14 @@ namespace Tobii.Ocumen.IO
 
         public void EntityLabel(UserAtTime user, EntityLabelID entity, String label) {
             var err = world_writer_entity_label(_context, user, entity, label);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
 
         public void ColliderGeometries(UserAtTime user, SliceColliderShape slice) {
             var err = world_writer_collider_geometries(_context, user, slice);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -246,7 +246,7 @@ namespace Tobii.Ocumen.IO
 
         public void ColliderPoses(UserAtTime user, SliceColliderPose slice) {
             var err = world_writer_collider_poses(_context, user, slice);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -261,7 +261,7 @@ namespace Tobii.Ocumen.IO
 
         public void Gizmos3d(UserAtTime user, SliceGizmo3D slice) {
             var err = world_writer_gizmos_3d(_context, user, slice);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -276,7 +276,7 @@ namespace Tobii.Ocumen.IO
 
         public void Image(UserAtTime user, ref ImageDescriptor image, Sliceu8 data) {
             var err = world_writer_image(_context, user, ref image, data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -291,7 +291,7 @@ namespace Tobii.Ocumen.IO
 
         public void ControllerButtonState(UserAtTime user, SliceControllerButtonState slice) {
             var err = world_writer_controller_button_state(_context, user, slice);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -306,7 +306,7 @@ namespace Tobii.Ocumen.IO
 
         public void ControllerPoses(UserAtTime user, SliceControllerPose slice) {
             var err = world_writer_controller_poses(_context, user, slice);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -324,7 +324,7 @@ namespace Tobii.Ocumen.IO
         /// </summary>
         public void VideoFrame(UInt64 user_id, ref VideoFrameDescriptor frame_data, Sliceu8 data) {
             var err = world_writer_video_frame(_context, user_id, ref frame_data, data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -343,7 +343,7 @@ namespace Tobii.Ocumen.IO
         /// </summary>
         public void GenericDescriptor(Descriptor request, out TrackHandle handle) {
             var err = world_writer_generic_descriptor(_context, request, out handle);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }
@@ -354,7 +354,7 @@ namespace Tobii.Ocumen.IO
         /// </summary>
         public void GenericData(TrackHandle handle, Slicei64 times, IntPtr data) {
             var err = world_writer_generic_data(_context, handle, times, data);
-            if (err != Error.Success) {
+            if (err != Error.Ok) {
                 throw new InteropException<Error>(err);
             }
         }

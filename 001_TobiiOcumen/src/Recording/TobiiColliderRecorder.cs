@@ -151,7 +151,7 @@ namespace Tobii.Ocumen.Recording
                         continue;
                     }
 
-                    var type = coll.isTrigger ? ColliderType.Trigger : ColliderType.Solid;
+                    var type = coll.isTrigger ? ColliderType.Trigger : ColliderType.Physical;
                     var ec = ColliderShape.From(geom, collID, entityID, type);
                     _recordedColliders.Add(collID, ec);
                     

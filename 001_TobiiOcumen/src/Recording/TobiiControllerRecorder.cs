@@ -7,6 +7,7 @@ using UnityEngine.XR;
 namespace Tobii.Ocumen.Recording
 {
     using Tobii.XR;
+    using Tobii.XR.Common;
     using Tobii.Ocumen.IO;
 
     using ControllerPose = Tobii.Ocumen.IO.ControllerPose;

@@ -5,6 +5,7 @@ using UnityEngine;
 namespace Tobii.Ocumen.Recording
 {
     using Tobii.XR;
+    using Tobii.XR.Common;
 
     /// <summary>
     /// Records the headset camera pose and per-eye view matrices each rendered frame, and

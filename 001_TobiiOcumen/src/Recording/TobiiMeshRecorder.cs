@@ -7,6 +7,7 @@ namespace Tobii.Ocumen.Recording
 {
     using Tobii.Ocumen.IO;
     using Tobii.XR.Common;
+    using Mesh = UnityEngine.Mesh;
 
     /// <summary>
     /// Records mesh geometry once per mesh id, the object-to-mesh link once per object, and per

@@ -192,7 +192,7 @@ namespace Tobii.Ocumen.Recording
         /// Marked so AOT (IL2CPP) builds can pass this static method to native code as a function
         /// pointer.
         /// </summary>
-        [MonoPInvokeCallback(typeof(LogCallback))]
+        [MonoPInvokeCallback(typeof(Tobii.Ocumen.IO.LogCallback))]
         private static void OnLogMessage(LogMessage message) {
             string log_message = $"{message.file}:{message.line} - {message.message}";
             switch (message.level) {

@@ -42,7 +42,7 @@ namespace Tobii.Ocumen.Recording
             _previousTimestamp = 0;
             _imageStreamer.Start(imageStream);
 
-            var descriptor = new ImageDescriptor { format = ImageFormat.BITMAP_GRAYSCALE_UINT_8 };
+            var descriptor = new ImageDescriptor { format = ImageFormat.RawMonochromeU8 };
             var dimension = new FrameDimension();
             var userAtTime = new UserAtTime { user_id = userId };
             _running = true;

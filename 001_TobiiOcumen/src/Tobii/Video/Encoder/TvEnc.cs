@@ -65,7 +65,7 @@ namespace Tobii.Video.Encoder
 		public static void device_context_destroy_checked(ref IntPtr context)
 		{
 			Error e = device_context_destroy(ref context);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
 				throw new InteropException<Error>(e);
 			}
@@ -74,7 +74,7 @@ namespace Tobii.Video.Encoder
 		public static void device_context_new_checked(ref IntPtr context, Configuration config)
 		{
 			Error e = device_context_new(ref context, config);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
 				throw new InteropException<Error>(e);
 			}
@@ -83,7 +83,7 @@ namespace Tobii.Video.Encoder
 		public static void device_context_render_display_request_checked(IntPtr context)
 		{
 			Error e = device_context_render_display_request(context);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
 				throw new InteropException<Error>(e);
 			}
@@ -92,7 +92,7 @@ namespace Tobii.Video.Encoder
 		public static void device_context_start_checked(IntPtr context)
 		{
 			Error e = device_context_start(context);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
 				throw new InteropException<Error>(e);
 			}
@@ -101,7 +101,7 @@ namespace Tobii.Video.Encoder
 		public static void device_context_stop_checked(IntPtr context)
 		{
 			Error e = device_context_stop(context);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
 				throw new InteropException<Error>(e);
 			}
@@ -110,7 +110,7 @@ namespace Tobii.Video.Encoder
 		public static void device_context_encoded_frames_checked(IntPtr context, EncoderCallback callback, IntPtr data)
 		{
 			Error e = device_context_encoded_frames(context, callback, data);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
 				throw new InteropException<Error>(e);
 			}
@@ -125,7 +125,7 @@ namespace Tobii.Video.Encoder
 		{
 			EncoderContext ec = new EncoderContext();
 			Error e = Interop.device_context_new(ref ec._context, config);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
 				throw new InteropException<Error>(e);
 			}
@@ -140,7 +140,7 @@ namespace Tobii.Video.Encoder
 		public void Dispose()
 		{
 			Error e = Interop.device_context_destroy(ref _context);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
                 throw new InteropException<Error>(e);
             }
@@ -149,7 +149,7 @@ namespace Tobii.Video.Encoder
 		public void RenderDisplayRequest()
 		{
 			Error e = Interop.device_context_render_display_request(_context);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
                 throw new InteropException<Error>(e);
             }
@@ -158,7 +158,7 @@ namespace Tobii.Video.Encoder
 		public void Start()
 		{
 			Error e = Interop.device_context_start(_context);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
                 throw new InteropException<Error>(e);
             }
@@ -167,7 +167,7 @@ namespace Tobii.Video.Encoder
 		public void Stop()
 		{
 			Error e = Interop.device_context_stop(_context);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
                 throw new InteropException<Error>(e);
             }
@@ -177,7 +177,7 @@ namespace Tobii.Video.Encoder
 		public void EncodedFrames(EncoderCallback callback, IntPtr data)
 		{
 			Error e = Interop.device_context_encoded_frames(_context, callback, data);
-			if (e != Error.None)
+			if (e != Error.Ok)
 			{
                 throw new InteropException<Error>(e);
             }
