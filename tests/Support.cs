@@ -29,6 +29,9 @@ namespace Tests
             TobiiXR.Advanced.Reset();
             TobiiXR.Internal.Provider = null;
             CoordinatesHelper.HeadToCenterEyeTranslation = Vector3.zero;
+            // Native messages earlier tests left behind would reach this test's Debug.
+            Interop.process_log_messages(_ => { });
+            Tobii.Video.Encoder.Interop.process_log_messages(_ => { });
             Dir = Directory.CreateTempSubdirectory("ocumen-test-").FullName;
             Application.persistentDataPath = Dir;
             Application.logMessageReceived += OnLog;

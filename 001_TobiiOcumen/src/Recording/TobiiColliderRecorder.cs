@@ -201,6 +201,7 @@ namespace Tobii.Ocumen.Recording
         {
             _running = false;
             _recordedColliders.Clear();
+            _seenColliders.Clear();
             _previousTransforms.Clear();
             _previousEnabled.Clear();
             _recordedEntities.Clear();
