@@ -76,7 +76,7 @@ namespace Tests
             manager.StopRecording();
 
             byte Pixel(byte[] frame, int camera, int x, int y) => frame[y * 2 * width + camera * width + x];
-            Assert.Equal(Pixel(frames[1], 1, 2, height - 1), texture[2].r);
+            Assert.Equal(Enumerable.Range(0, width * height).Select(i => Pixel(frames[1], 1, i % width, height - 1 - i / width)), texture.Select(c => c.r));
             using var recording = new OpenRecording(RecordedFile);
             for (var camera = 0; camera < 2; camera++)
             {
