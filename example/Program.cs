@@ -218,7 +218,7 @@ static class Program
             foreach (var kind in reader.TrackedData(user))
             {
                 var times = reader.TrackTimes(user, kind);
-                Console.WriteLine($"    {kind,-24} {times.Count,4} times, first {times.First()}, last {times.Last()}");
+                Console.WriteLine($"    {kind,-24} {times.Count,4} records, first {times.First()}, last {times.Last()}");
             }
 
             Console.WriteLine($"    frame numbers: {string.Join(" ", reader.LatestFrameNumbersFor(all).values)}");

@@ -90,7 +90,7 @@ namespace Tests
                     Assert.Equal(ImageFormat.RawMonochromeU8, images[f].descriptor.format);
                 }
             }
-            Assert.Equal(new long[] { 1000, 2000 }, recording.Times(TrackedData.Images));
+            Assert.Equal(new long[] { 1000, 1000, 2000, 2000 }, recording.Times(TrackedData.Images));
         }
 
         [Fact]

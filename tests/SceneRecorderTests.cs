@@ -242,7 +242,7 @@ namespace Tests
             Assert.Equal(new[] { Id(combined), Id(arm) }.OrderBy(id => id), meshes.Keys);
             Assert.Equal(combined.vertices, meshes[Id(combined)]);
             Assert.Equal(armVertices, meshes[Id(arm)]);
-            Assert.Equal(new uint[] { 1 }, recording.Times(TrackedData.Meshes).Select(t => frames[t]));
+            Assert.Equal(new uint[] { 1, 1 }, recording.Times(TrackedData.Meshes).Select(t => frames[t]));
             Assert.Equal(new[] { (Id(floor.gameObject), Id(combined)), (Id(arm.gameObject), Id(arm)) }.OrderBy(l => l),
                 reader.LatestObjectMeshesFor(All).values.ToArray().Select(l => (l.object_id, l.mesh_id)).OrderBy(l => l));
             Assert.Equal("Arm mesh", reader.LatestEntityLabelsFor(All).Copied.Single(l => l.meta.entity == Id(arm)).label);

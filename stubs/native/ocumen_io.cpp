@@ -1400,13 +1400,14 @@ Slice world_reader_track_times(void *ctx, uint64_t user, int32_t tracked)
 {
     if (!ctx || tracked < 0) return {};
     auto *r = (Reader *)ctx;
-    std::set<int64_t> times;
+    std::vector<int64_t> times;  // one per record, so a count of records
     for (uint32_t kind = 1; kind < K_END; kind++)
         if (kinds[kind].tracked == tracked)
             if (const Track *t = first_track(r, user, kind))
-                for (auto &rec : *t) times.insert(rec.time);
+                for (auto &rec : *t) times.push_back(rec.time);
+    std::sort(times.begin(), times.end());
     Scratch &s = r->fresh(__func__);
-    s.times.assign(times.begin(), times.end());
+    s.times = std::move(times);
     return s.time_slice();
 }
 
