@@ -23,8 +23,6 @@ namespace UnityEngine
         }
 
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -58,8 +56,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 
@@ -115,7 +111,6 @@ namespace UnityEngine
         // The first enabled camera on an active object tagged "MainCamera", in creation order.
         public static Camera main => Scene.Components.OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.tag == "MainCamera");
 
-        public static Camera[] allCameras => Scene.Components.OfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
     }
 
     public class Collider : Component

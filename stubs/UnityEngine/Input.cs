@@ -49,6 +49,5 @@ namespace UnityEngine.InputSystem
 
         // A press lasts one frame here, so both are true during exactly that frame.
         public bool wasPressedThisFrame => _keyboard.IsDownThisFrame(keyCode);
-        public bool isPressed => _keyboard.IsDownThisFrame(keyCode);
     }
 }

@@ -241,13 +241,7 @@ namespace UnityEngine
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
         public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
 
-        public void SetColumn(int index, Vector4 column)
-        {
-            for (var r = 0; r < 4; r++) this[r, index] = column[r];
-        }
-
         public static Matrix4x4 Translate(Vector3 v) => TRS(v, Quaternion.identity, Vector3.one);
-        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
         public static Matrix4x4 Scale(Vector3 v) => TRS(Vector3.zero, Quaternion.identity, v);
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
@@ -288,21 +282,6 @@ namespace UnityEngine
             return result;
         }
 
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v) =>
-            new Vector4(Vector4.Dot(m.GetRow(0), v), Vector4.Dot(m.GetRow(1), v), Vector4.Dot(m.GetRow(2), v), Vector4.Dot(m.GetRow(3), v));
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                var result = new Matrix4x4();
-                for (var r = 0; r < 4; r++)
-                    for (var c = 0; c < 4; c++)
-                        result[c, r] = this[r, c];
-                return result;
-            }
-        }
-
         // General inverse by Gauss-Jordan elimination with partial pivoting; a singular matrix
         // gives the zero matrix, as in the engine.
         public Matrix4x4 inverse
@@ -340,13 +319,6 @@ namespace UnityEngine
                         result[r, c] = (float)a[r, c + 4];
                 return result;
             }
-        }
-
-        // Full projective transform, divided by w.
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            var v = this * new Vector4(p.x, p.y, p.z, 1);
-            return new Vector3(v.x / v.w, v.y / v.w, v.z / v.w);
         }
 
         // Affine transform: the bottom row is ignored.
@@ -413,16 +385,6 @@ namespace UnityEngine
         }
 
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
-
-        public void Encapsulate(Bounds bounds)
-        {
-            Encapsulate(bounds.min);
-            Encapsulate(bounds.max);
-        }
-
-        public bool Contains(Vector3 point) =>
-            point.x >= min.x && point.y >= min.y && point.z >= min.z &&
-            point.x <= max.x && point.y <= max.y && point.z <= max.z;
 
         public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
         public static bool operator !=(Bounds a, Bounds b) => !(a == b);
@@ -504,8 +466,6 @@ namespace UnityEngine
     public static class Random
     {
         private static System.Random _rng = new System.Random();
-
-        public static void InitState(int seed) => _rng = new System.Random(seed);
 
         // In [0, 1).
         public static float value => (float)_rng.NextDouble();

@@ -69,8 +69,6 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-
         private static bool Alive(Object o) => (object)o != null && !o.destroyed;
 
         // A destroyed object equals null, as in the engine.
@@ -94,15 +92,12 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
-        public GameObject(string name, params Type[] componentTypes)
+        public GameObject(string name)
         {
             this.name = name;
             Scene.Objects.Add(this);
             transform = (Transform)Attach(typeof(Transform));
-            foreach (var type in componentTypes) AddComponent(type);
         }
 
         public Transform transform { get; }
@@ -139,9 +134,8 @@ namespace UnityEngine
             }
 
             foreach (var requirement in type.GetCustomAttributes<RequireComponent>(true))
-                foreach (var required in new[] { requirement.m_Type0, requirement.m_Type1, requirement.m_Type2 })
-                    if (required != null && GetComponent(required) == null)
-                        AddComponent(required);
+                if (GetComponent(requirement.m_Type0) == null)
+                    AddComponent(requirement.m_Type0);
 
             var component = Attach(type);
             component.Refresh();
@@ -464,14 +458,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
 
         public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) =>
-            m_Type1 = requiredComponent2;
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-            : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
     }
 }

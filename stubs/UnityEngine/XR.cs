@@ -154,7 +154,6 @@ namespace UnityEngine.XR
 
     public static class CommonUsages
     {
-        public static InputFeatureUsage<bool> isTracked = new InputFeatureUsage<bool>("IsTracked");
         public static InputFeatureUsage<bool> primaryButton = new InputFeatureUsage<bool>("PrimaryButton");
         public static InputFeatureUsage<bool> primaryTouch = new InputFeatureUsage<bool>("PrimaryTouch");
         public static InputFeatureUsage<bool> secondaryButton = new InputFeatureUsage<bool>("SecondaryButton");
@@ -166,9 +165,6 @@ namespace UnityEngine.XR
         public static InputFeatureUsage<bool> primary2DAxisTouch = new InputFeatureUsage<bool>("Primary2DAxisTouch");
         public static InputFeatureUsage<bool> secondary2DAxisClick = new InputFeatureUsage<bool>("Secondary2DAxisClick");
         public static InputFeatureUsage<bool> secondary2DAxisTouch = new InputFeatureUsage<bool>("Secondary2DAxisTouch");
-        public static InputFeatureUsage<float> trigger = new InputFeatureUsage<float>("Trigger");
-        public static InputFeatureUsage<float> grip = new InputFeatureUsage<float>("Grip");
-        public static InputFeatureUsage<Vector2> primary2DAxis = new InputFeatureUsage<Vector2>("Primary2DAxis");
         public static InputFeatureUsage<Vector3> devicePosition = new InputFeatureUsage<Vector3>("DevicePosition");
         public static InputFeatureUsage<Quaternion> deviceRotation = new InputFeatureUsage<Quaternion>("DeviceRotation");
     }
@@ -189,8 +185,6 @@ namespace UnityEngine.XR
         public XRInputSubsystem subsystem => State?.subsystem;
 
         public bool TryGetFeatureValue(InputFeatureUsage<bool> usage, out bool value) => TryGet(usage, out value);
-        public bool TryGetFeatureValue(InputFeatureUsage<float> usage, out float value) => TryGet(usage, out value);
-        public bool TryGetFeatureValue(InputFeatureUsage<Vector2> usage, out Vector2 value) => TryGet(usage, out value);
         public bool TryGetFeatureValue(InputFeatureUsage<Vector3> usage, out Vector3 value) => TryGet(usage, out value);
         public bool TryGetFeatureValue(InputFeatureUsage<Quaternion> usage, out Quaternion value) => TryGet(usage, out value);
 
@@ -234,9 +228,6 @@ namespace UnityEngine.XR
         private static ulong s_lastId;
 
         internal static Device Find(ulong id) => s_devices.TryGetValue(id, out var device) ? device : null;
-
-        public static void GetDevices(List<InputDevice> inputDevices) =>
-            GetDevicesWithCharacteristics(InputDeviceCharacteristics.None, inputDevices);
 
         // Devices having all of the desired characteristics, in registration order.
         public static void GetDevicesWithCharacteristics(InputDeviceCharacteristics desiredCharacteristics, List<InputDevice> inputDevices)
