@@ -787,6 +787,18 @@ std::pair<Track::const_iterator, Track::const_iterator> up_to(const Track &t, in
     return in_range(t, INT64_MIN, last);
 }
 
+// The latest record per id (the payload's leading u64) with time <= last.
+std::map<uint64_t, const Rec *> latest_per_id(Reader *r, uint64_t user, uint32_t kind, int64_t last)
+{
+    std::map<uint64_t, const Rec *> latest;
+    if (const Track *t = first_track(r, user, kind))
+        for (auto [a, b] = up_to(*t, last); a != b; ++a) latest[get<uint64_t>(a->p.data())] = &*a;
+    return latest;
+}
+
+// The text of an entity label record (u64 entity, u32 length, bytes).
+std::string label_text(const Rec &rec) { return std::string((const char *)rec.p.data() + 12, get<uint32_t>(rec.p.data() + 8)); }
+
 // Every element in range, time order, each with its record's time.
 template <class T> TimesValues times_values(void *ctx, const char *entry, UserInTimeRange q, uint32_t kind)
 {
@@ -1460,11 +1472,8 @@ Slice world_reader_latest_meshes_for(void *ctx, UserInTimeRange q)
 {
     if (!ctx) return {};
     auto *r = (Reader *)ctx;
-    std::map<uint64_t, const Rec *> latest;
-    if (const Track *t = first_track(r, q.user_id, K_MESH))
-        for (auto [a, b] = up_to(*t, q.last_inclusive); a != b; ++a) latest[get<uint64_t>(a->p.data())] = &*a;
     Scratch &s = r->fresh(__func__);
-    for (auto &[id, rec] : latest) {
+    for (auto &[id, rec] : latest_per_id(r, q.user_id, K_MESH, q.last_inclusive)) {
         const uint8_t *p = rec->p.data();
         uint32_t nv = get<uint32_t>(p + 8), ni = get<uint32_t>(p + 12);
         s.add(Mesh{id, {nv ? p + 16 : nullptr, nv}, {ni ? p + 16 + 12ull * nv : nullptr, ni}});
@@ -1477,12 +1486,9 @@ Slice world_reader_latest_entity_labels_for(void *ctx, UserInTimeRange q)
 {
     if (!ctx) return {};
     auto *r = (Reader *)ctx;
-    std::map<uint64_t, const Rec *> latest;
-    if (const Track *t = first_track(r, q.user_id, K_ENTITY_LABEL))
-        for (auto [a, b] = up_to(*t, q.last_inclusive); a != b; ++a) latest[get<uint64_t>(a->p.data())] = &*a;
     Scratch &s = r->fresh(__func__);
-    for (auto &[id, rec] : latest) {
-        const char *label = s.str(std::string((const char *)rec->p.data() + 12, get<uint32_t>(rec->p.data() + 8)));
+    for (auto &[id, rec] : latest_per_id(r, q.user_id, K_ENTITY_LABEL, q.last_inclusive)) {
+        const char *label = s.str(label_text(*rec));
         s.add(EntityLabel{{id, (uint32_t)strlen(label)}, label});
     }
     return s.slice<EntityLabel>();
@@ -1661,9 +1667,7 @@ int32_t world_view_scrub_to(void *ctx, void *reader, int64_t time)
         keep_per_id(r, v->user, K_COLLIDER_POSE, time, v->poses);
         keep_per_id(r, v->user, K_COLLIDER_SHAPE, time, v->shapes);
         v->labels.clear();
-        if (const Track *t = first_track(r, v->user, K_ENTITY_LABEL))
-            for (auto [a, b] = up_to(*t, time); a != b; ++a)
-                v->labels[get<uint64_t>(a->p.data())].assign((const char *)a->p.data() + 12, get<uint32_t>(a->p.data() + 8));
+        for (auto &[id, rec] : latest_per_id(r, v->user, K_ENTITY_LABEL, time)) v->labels[id] = label_text(*rec);
         keep_latest(r, v->user, K_GAZE_BINOCULAR, time, v->gaze);
         keep_latest(r, v->user, K_PUPIL_SIZE, time, v->pupil);
         keep_latest(r, v->user, K_CONVERGENCE, time, v->convergence);
