@@ -908,11 +908,8 @@ struct View {
 // Latest single value of a kind at or before time.
 template <class T> void keep_latest(Reader *r, uint64_t user, uint32_t kind, int64_t time, Option<T> &out)
 {
-    out = Option<T>{};
-    if (const Track *t = first_track(r, user, kind)) {
-        auto [a, b] = up_to(*t, time);
-        if (a != b) out.t = get<T>((b - 1)->p.data()), out.is_some = 1;
-    }
+    auto found = latest<T>(r, UserInTimeRange{user, INT64_MIN, time}, kind);
+    out = Option<T>{found.t.value, found.is_some};
 }
 
 // Latest element per id at or before time.
