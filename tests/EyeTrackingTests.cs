@@ -88,13 +88,6 @@ namespace Tests
                 recording.Reader.TrackedData(1).ToArray());
         }
 
-        private static XRDisplaySubsystem.XRRenderPass Pass(TextureDimension dimension, params (Matrix4x4 View, Matrix4x4 Projection)[] eyes)
-        {
-            var descriptor = new RenderTextureDescriptor(256, 256) { dimension = dimension };
-            return new XRDisplaySubsystem.XRRenderPass(descriptor, new RenderTexture(descriptor),
-                eyes.Select(e => new XRDisplaySubsystem.XRRenderParameter { view = e.View, projection = e.Projection }).ToArray());
-        }
-
         [Fact]
         public void HeadsetPoseAndViewsEachRenderedFrameAndProjectionsOnlyWhenTheyChange()
         {

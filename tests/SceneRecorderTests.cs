@@ -265,7 +265,7 @@ namespace Tests
         [Fact]
         public void ControllerPosesAreInWorldSpaceFromTheRigRootOnFloorOriginAndTheCameraParentOnDeviceOrigin()
         {
-            XrDisplay.StartRendering();
+            StartRendering();
             var camera = AddMainCamera(new Vector3(0, 1.6f, 0));
             camera.transform.root.position = new Vector3(10, 0, 0);
             camera.transform.root.rotation = Quaternion.Euler(0, 90, 0);
@@ -296,7 +296,7 @@ namespace Tests
         [Fact]
         public void ControllerButtonStatesAreWrittenOnlyWhenTheyChange()
         {
-            XrDisplay.StartRendering();
+            StartRendering();
             AddMainCamera(new Vector3(0, 1.6f, 0));
             var input = new XRInputSubsystem();
             input.TrySetTrackingOriginMode(TrackingOriginModeFlags.Floor);

@@ -7,6 +7,8 @@ using Tobii.Ocumen.IO;
 using Tobii.Ocumen.Recording;
 using Tobii.XR;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.XR;
 using Xunit;
 
 // The engine stand-in and the SDK stand-in hold process-wide state, as the engine does.
@@ -80,6 +82,23 @@ namespace Tests
         protected static readonly UserInTimeRange All = new UserInTimeRange { user_id = 1, first_inclusive = long.MinValue, last_inclusive = long.MaxValue };
 
         protected static UserInTimeRange At(long time) => new UserInTimeRange { user_id = 1, first_inclusive = time, last_inclusive = time };
+
+        /// <summary>An XR render pass with a view and projection per eye it renders.</summary>
+        protected static XRDisplaySubsystem.XRRenderPass Pass(TextureDimension dimension, params (Matrix4x4 View, Matrix4x4 Projection)[] eyes)
+        {
+            var descriptor = new RenderTextureDescriptor(256, 256) { dimension = dimension };
+            return new XRDisplaySubsystem.XRRenderPass(descriptor, new RenderTexture(descriptor),
+                eyes.Select(e => new XRDisplaySubsystem.XRRenderParameter { view = e.View, projection = e.Projection }).ToArray());
+        }
+
+        /// <summary>A running XR display with one render pass, as a headset supplies it.</summary>
+        protected static void StartRendering()
+        {
+            var display = new XRDisplaySubsystem();
+            display.SetRenderPasses(Pass(TextureDimension.Tex2D, (Matrix4x4.identity, Matrix4x4.Perspective(90, 1, 0.1f, 100))));
+            SubsystemManager.Register(display);
+            display.Start();
+        }
 
         /// <summary>A camera tagged as the main camera under an XR rig and its offset node.</summary>
         protected static Camera AddMainCamera(Vector3 localPosition)

@@ -4,32 +4,17 @@ using Tobii.Ocumen.IO;
 using Tobii.Ocumen.Recording;
 using Tobii.XR.Common;
 using UnityEngine;
-using UnityEngine.XR;
 using Xunit;
 
 namespace Tests
 {
-    /// <summary>A running XR display with one render pass, as a headset supplies it.</summary>
-    internal static class XrDisplay
-    {
-        public static void StartRendering()
-        {
-            var descriptor = new RenderTextureDescriptor(256, 256);
-            var display = new XRDisplaySubsystem();
-            display.SetRenderPasses(new XRDisplaySubsystem.XRRenderPass(descriptor, new RenderTexture(descriptor),
-                new XRDisplaySubsystem.XRRenderParameter { view = Matrix4x4.identity, projection = Matrix4x4.Perspective(90, 1, 0.1f, 100) }));
-            SubsystemManager.Register(display);
-            display.Start();
-        }
-    }
-
     /// <summary>Job 10: the video recorder, VideoEncoder and the encoder bindings over the GPU encoder.</summary>
     public class VideoTests : EngineTest
     {
         private static TobiiRecordingManager RecordVideo(int vendor)
         {
             SystemInfo.graphicsDeviceVendorID = vendor;
-            XrDisplay.StartRendering();
+            StartRendering();
             AddMainCamera(new Vector3(0, 1.6f, 0));
             return AddRecording(true, typeof(TobiiVideoRecorder), typeof(TobiiFrameDataRecorder));
         }
