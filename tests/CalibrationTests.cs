@@ -97,6 +97,28 @@ namespace Tests
         }
 
         [Fact]
+        public void ComputeCalledWhileAPointIsBeingCollectedStillComputes()
+        {
+            Provider();
+            AddMainCamera(Vector3.zero);
+            var calibration = new ConfigurationManager();
+            calibration.Start();
+            Await(calibration, CalibrationState.AwaitingStimulus);
+
+            // The device is slow to collect: its calibration calls wait until the test lets go.
+            var device = typeof(Tobii.StreamEngine.Interop).GetField("Calibrations", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Monitor.Enter(device);
+            calibration.Collect(new GameObject("Stimulus").transform);
+            Thread.Sleep(50);
+            calibration.Compute();
+            Monitor.Exit(device);
+
+            Await(calibration, CalibrationState.Succeeded);
+            Assert.Equal(CalibrationOutcome.Succeeded, calibration.Outcome);
+            Assert.False(Logged(LogType.Error, "Illegal state transition"));
+        }
+
+        [Fact]
         public void PositionGuideDataComesFromATobiiProviderOnly()
         {
             var provider = Provider();

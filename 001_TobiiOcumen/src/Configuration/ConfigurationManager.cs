@@ -42,7 +42,8 @@ namespace Tobii.Ocumen.Configuration
     public class ConfigurationManager
     {
         /// <summary>
-        /// Written by both the worker thread and the caller's thread without a lock.
+        /// Written by both the worker thread and the caller's thread; the worker's return from
+        /// Collecting and the caller's Abort and Compute take a lock, so neither overwrites the other.
         /// </summary>
         public CalibrationState State { get; private set; }
         /// <summary>
@@ -114,6 +115,7 @@ namespace Tobii.Ocumen.Configuration
             if (err != tobii_error_t.TOBII_ERROR_NO_ERROR)
             {
                 Debug.LogError("Error clearing calibration: " + err);
+                Interop.tobii_calibration_stop(handle);
                 State = CalibrationState.Failed;
                 return;
             }
@@ -140,7 +142,12 @@ namespace Tobii.Ocumen.Configuration
                 if (err != tobii_error_t.TOBII_ERROR_NO_ERROR)
                     Debug.LogError("Failed to collect data");
 
-                State = CalibrationState.AwaitingStimulus;
+                // Abort or Compute called during the collect keep their state.
+                lock (_collectWaitHandle)
+                {
+                    if (State == CalibrationState.Collecting)
+                        State = CalibrationState.AwaitingStimulus;
+                }
             } while (true);
 
             switch (State)
@@ -210,13 +217,13 @@ namespace Tobii.Ocumen.Configuration
         {
             // Can be called in any state; if no worker is waiting, the signal stays pending for
             // the next wait.
-            State = CalibrationState.Aborting;
+            lock (_collectWaitHandle) State = CalibrationState.Aborting;
             _collectWaitHandle.Set();
         }
 
         public void Compute()
         {
-            State = CalibrationState.Computing;
+            lock (_collectWaitHandle) State = CalibrationState.Computing;
             _collectWaitHandle.Set();
         }
 
