@@ -129,6 +129,11 @@ namespace Tests
             Assert.False(manager.IsRecording);
             using var recording = new OpenRecording(RecordedFile);
             Assert.Equal(new uint[] { 2, 3, 4 }, recording.FrameNumbers(All));
+
+            // Without a keyboard the toggler does nothing.
+            Keyboard.current = null;
+            EngineHost.Step();
+            Assert.False(manager.IsRecording || Logged(LogType.Exception, ""));
         }
     }
 }

@@ -229,6 +229,7 @@ namespace Tests
             ghost.sharedMesh.UploadMeshData(true);
             ghost.gameObject.AddComponent<MeshRenderer>();
             Add<MeshRenderer>("Bare", Vector3.zero);
+            Add<SkinnedMeshRenderer>("Unskinned", Vector3.zero);
 
             var manager = AddRecording(true, typeof(TobiiMeshRecorder), typeof(TobiiFrameDataRecorder));
             EngineHost.Step();
@@ -266,6 +267,9 @@ namespace Tests
         public void ControllerPosesAreInWorldSpaceFromTheRigRootOnFloorOriginAndTheCameraParentOnDeviceOrigin()
         {
             StartRendering();
+            // The recorder waits for a camera that shows up a frame later.
+            var manager = AddRecording(true, typeof(TobiiControllerRecorder));
+            EngineHost.Step();
             var camera = AddMainCamera(new Vector3(0, 1.6f, 0));
             camera.transform.root.position = new Vector3(10, 0, 0);
             camera.transform.root.rotation = Quaternion.Euler(0, 90, 0);
@@ -278,7 +282,6 @@ namespace Tests
             Controller("Right", InputDeviceCharacteristics.Right, device, new Vector3(-0.2f, 0, 0.4f), Quaternion.identity);
             Controller("Puck", InputDeviceCharacteristics.None, floor, Vector3.zero, Quaternion.identity);
 
-            var manager = AddRecording(true, typeof(TobiiControllerRecorder));
             EngineHost.Step(3);
             using var recording = Stop(manager);
 

@@ -46,6 +46,10 @@ namespace Tobii.Ocumen.Recording
                 {
                     yield return null;
                     cameraTransform = CameraHelper.GetCameraTransform();
+                    if (cameraTransform == null)
+                    {
+                        continue;
+                    }
                     offsetTransform = cameraTransform.parent;
                     rigTransform = cameraTransform.root;
 

@@ -76,6 +76,12 @@ namespace Tobii.Ocumen.Recording
 
                 foreach (var skinnedMeshRenderer in skinnedMeshRenderers)
                 {
+                    // A skinned renderer without a mesh has nothing to bake and is skipped.
+                    if (skinnedMeshRenderer.sharedMesh == null)
+                    {
+                        continue;
+                    }
+
                     // Skinned meshes are keyed by renderer id and baked once, so later deformation
                     // is not recorded.
                     int id = skinnedMeshRenderer.GetInstanceID();

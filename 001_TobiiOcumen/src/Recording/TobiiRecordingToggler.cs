@@ -12,9 +12,9 @@ namespace Tobii.Ocumen.Recording
 
         private void Update()
         {
-            // Keyboard.current is null when no keyboard is connected, and the toggler also needs a
-            // recordingManager assigned.
-            if (Keyboard.current[toggleRecordingKey].wasPressedThisFrame)
+            // Keyboard.current is null when no keyboard is connected, and nothing is toggled then;
+            // the toggler also needs a recordingManager assigned.
+            if (Keyboard.current != null && Keyboard.current[toggleRecordingKey].wasPressedThisFrame)
             {
                 if (recordingManager.IsRecording)
                 {
