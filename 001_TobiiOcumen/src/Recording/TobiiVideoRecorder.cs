@@ -205,6 +205,7 @@ namespace Tobii.Ocumen.Recording
         public override void Destroy() {
             // Unhooks first so no camera callback touches _videoEncoder after it is set to null.
             RenderPipelineManager.endCameraRendering -= RenderPipelineManagerOnEndCameraRendering;
+            _videoEncoder?.Release();
             _videoEncoder = null;
             // Ends Run's loop on its next step, which then frees the GCHandle.
             _running = false;

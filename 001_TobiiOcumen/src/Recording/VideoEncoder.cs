@@ -38,6 +38,9 @@ namespace Tobii.Ocumen.Recording
         // Handle to the UnityInit we pass to C++ (created in SendFrameToEncoder)
         private GCHandle _initGCHandle;
         private GCHandle _feedGCHandle;
+        // The render thread runs a frame's commands up to a frame later, so a feed stays pinned
+        // until two frames after its own and the init until Release.
+        private GCHandle _previousFeedGCHandle;
 
         // Frames from Unity to encode
         private UnityFeed _unityFeed;
@@ -88,6 +91,7 @@ namespace Tobii.Ocumen.Recording
 
             // Select the appropriate blit material based on the render mode.
             _selectedBlitMaterial = isSinglePass ? blitTexArrMaterial : blitMaterial;
+            UnityEngine.Object.Destroy(isSinglePass ? blitMaterial : blitTexArrMaterial);
 
             _destinationTexture = CreateOutputTexture(renderDescriptor, width, height);
         }
@@ -120,8 +124,6 @@ namespace Tobii.Ocumen.Recording
                 _initGCHandle = GCHandle.Alloc(_unityInit, GCHandleType.Pinned);
                 cmd.IssuePluginEventAndData(_encoderEventHook, (int)TVRendEventId.TVRENDERING_INIT,
                     _initGCHandle.AddrOfPinnedObject());
-                // Freed right after the command is recorded, before it runs on the render thread.
-                _initGCHandle.Free();
                 _isRenderingInitialized = true;
                 // Recorded when INIT is queued; FrameCallback puts this value in place of a zero
                 // init timestamp so timestamps keep increasing.
@@ -135,11 +137,26 @@ namespace Tobii.Ocumen.Recording
                     frame_number = (ulong)Time.frameCount
                 };
 
+                if (_previousFeedGCHandle.IsAllocated)
+                    _previousFeedGCHandle.Free();
+                _previousFeedGCHandle = _feedGCHandle;
                 _feedGCHandle = GCHandle.Alloc(_unityFeed, GCHandleType.Pinned);
                 cmd.IssuePluginEventAndData(_encoderEventHook, (int)TVRendEventId.TVRENDERING_ENCODE,
                     _feedGCHandle.AddrOfPinnedObject());
-                _feedGCHandle.Free();
             }
+        }
+
+        /// <summary>
+        /// Frees the pinned init and feed data, the output texture and the blit material once the
+        /// encoder is stopped and no more frames are sent.
+        /// </summary>
+        public void Release()
+        {
+            if (_initGCHandle.IsAllocated) _initGCHandle.Free();
+            if (_previousFeedGCHandle.IsAllocated) _previousFeedGCHandle.Free();
+            if (_feedGCHandle.IsAllocated) _feedGCHandle.Free();
+            UnityEngine.Object.Destroy(_destinationTexture);
+            UnityEngine.Object.Destroy(_selectedBlitMaterial);
         }
 
         private static RenderTexture CreateOutputTexture(RenderTextureDescriptor desc, int width, int height) {
