@@ -25,7 +25,7 @@ namespace Tests
             EngineHost.Step(2);
 
             Assert.False(manager.IsRecording);
-            Assert.Matches(new Regex(@"^\d{4}-\d{2}-\d{2}_\d{2}-\d{2}-\d{2}\.ocumen$"), Path.GetFileName(RecordedFile));
+            Assert.Matches(new Regex(@"^\d{4}-\d{2}-\d{2}_\d{2}-\d{2}-\d{2}-\d{3}\.ocumen$"), Path.GetFileName(RecordedFile));
             using var recording = new OpenRecording(RecordedFile);
             Assert.Equal(new ulong[] { 1 }, recording.Reader.ListUsers().ToArray());
             Assert.Equal(new uint[] { 1, 2, 3, 4, 5 }, recording.FrameNumbers(All));

@@ -82,5 +82,15 @@ namespace Tests
             Tobii.Video.Encoder.Interop.process_log_messages(message => encoderMessages.Add(message.message));
             Assert.Contains("encoder destroyed", encoderMessages);
         }
+
+        [Fact]
+        public void PullingFramesThroughAFunctionPointerFromADestroyedEncoderThrows()
+        {
+            var encoder = Tobii.Video.Encoder.EncoderContext.New(new Tobii.Video.Encoder.Configuration { width = 64, height = 64, fps = 30, bit_rate = 1_000_000, iframe_interval = 10 });
+            encoder.Dispose();
+            Tobii.Video.Encoder.EncoderCallback callback = (frame, data) => 0;
+            var error = Assert.Throws<InteropException<Error>>(() => encoder.EncodedFrames(System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(callback), System.IntPtr.Zero));
+            Assert.Equal(Error.NullPointerPassed, error.Error);
+        }
     }
 }

@@ -304,8 +304,7 @@ namespace Tobii.Ocumen.IO
 
         public void GenericData(TrackHandle handle, long first_inclusive, long last_inclusive, long[] times, System.IntPtr data)
         {
-            // Unlike the SliceMuti64 overload, this one and the NativeArray overload below drop
-            // the returned error code.
+            // This one and the NativeArray overload below throw on an error inside Interop.
             Interop.world_reader_generic_data(_context, handle, first_inclusive, last_inclusive, times, data);
         }
 

@@ -163,8 +163,8 @@ namespace Tobii.Ocumen.IO
         }
 
         /// <summary>
-        /// The array and NativeArray overloads discard the native result, so a failed write here
-        /// goes unreported.
+        /// The array and NativeArray overloads go through Interop helpers that throw on a failed
+        /// write as well.
         /// </summary>
         public void InstanceLifetime(UserAtTime user, InstanceLifetime[] slice) {
             world_writer_instance_lifetime(_context, user, slice);

@@ -124,11 +124,11 @@ namespace Tobii.Ocumen.Recording
             }
             else
             {
-                // An empty path falls back to persistentDataPath; the file name has a second-level
-                // timestamp, e.g. "2024-03-05_14-07-09.ocumen", so two starts in the same second
-                // share a name.
+                // An empty path falls back to persistentDataPath; the file name has a millisecond
+                // timestamp, e.g. "2024-03-05_14-07-09-250.ocumen", so a recording stopped and
+                // started again within a second gets a name of its own.
                 var filename = Path.Combine(string.IsNullOrEmpty(recordingPath) ?  Application.persistentDataPath : recordingPath,
-                    $"{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.ocumen");
+                    $"{DateTime.Now:yyyy-MM-dd_HH-mm-ss-fff}.ocumen");
                 _recordingManager.Start(this, UnassignedUserId, recorders, filename);
             }
             

@@ -186,7 +186,11 @@ namespace Tobii.Video.Encoder
 		// the callback-argument is expected to be a function pointer to an EncoderCallback
 		public void EncodedFrames(IntPtr callback, IntPtr data)
 		{
-			Interop.device_context_encoded_frames(_context, callback, data);
+			Error e = Interop.device_context_encoded_frames(_context, callback, data);
+			if (e != Error.Ok)
+			{
+                throw new InteropException<Error>(e);
+            }
 		}
 
 		public IntPtr Context { get { return _context; } }

@@ -72,9 +72,9 @@ namespace Tobii.XR.Common
             return new Point2f32 { x = vector.x, y = vector.y };
         }
 
-        public Point2f32 ToUnity()
+        public Vector2 ToUnity()
         {
-            return new Point2f32
+            return new Vector2
             {
                 x = this.x,
                 y = this.y
