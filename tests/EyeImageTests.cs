@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Tobii.Ocumen.EyeImages;
 using Tobii.Ocumen.IO;
 using Tobii.Ocumen.Recording;
@@ -117,6 +119,48 @@ namespace Tests
             using var recording = new OpenRecording(RecordedFile);
             Assert.Equal(left, recording.Reader.Image(All, 127)[0].data.ToArray());
             Assert.Equal(right, recording.Reader.Image(All, 128)[0].data.ToArray());
+        }
+
+        [Fact]
+        public void LimitedFramesThatChangeSizeOnTheDeviceThreadAreCopiedOutWhole()
+        {
+            var device = Device(Stream.TOBII_INTERNAL_STREAM_WEARABLE_LIMITED_IMAGE);
+            var streamer = EyeImageStreamer.Instance();
+            streamer.Start(EyeImageStreamType.EyeImage);
+            var fed = 0;
+            // Each frame's pixels hold its width, so a copy mixing two frames shows.
+            var feeder = new Thread(() =>
+            {
+                for (var f = 1; f <= 2000; f++)
+                {
+                    var width = f % 2 == 0 ? 4 : 40;
+                    var pixels = Enumerable.Repeat((byte)width, width * width).ToArray();
+                    HandIn(device, Stream.TOBII_INTERNAL_STREAM_WEARABLE_LIMITED_IMAGE, pixels, data => new EyeImageStreamer.tobii_wearable_limited_image_t
+                    {
+                        timestamp_us = f, bits_per_pixel = 8,
+                        left = new EyeImageStreamer.tobii_wearable_limited_image_eye_t { width = width, height = width, data_size = (IntPtr)pixels.Length, data = data },
+                        right = new EyeImageStreamer.tobii_wearable_limited_image_eye_t { width = width, height = width, data_size = (IntPtr)pixels.Length, data = data },
+                    });
+                    Volatile.Write(ref fed, f);
+                }
+            });
+            feeder.Start();
+            try
+            {
+                var output = new List<byte[]>();
+                while (Volatile.Read(ref fed) < 2000)
+                {
+                    if (streamer.CopyIfNewer(ref output, out var width, out var height, out _, 0))
+                    {
+                        Assert.All(output, eye => Assert.True(eye.Length == width * height && eye.All(b => b == width)));
+                    }
+                }
+            }
+            finally
+            {
+                feeder.Join();
+                streamer.Stop();
+            }
         }
 
         [Fact]

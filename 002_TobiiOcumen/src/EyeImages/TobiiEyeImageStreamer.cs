@@ -259,7 +259,10 @@ namespace Tobii.Ocumen.EyeImages
             }
 
             // Buffers and textures are cleared even when unsubscribing fails, so stale frames are
-            // not reported afterwards.
+            // not reported afterwards. Textures are engine objects and are destroyed here, on the
+            // main thread.
+            foreach (var texture in EyeTextures)
+                UnityEngine.Object.Destroy(texture);
             ClearBuffers();
         }
 
@@ -385,26 +388,26 @@ namespace Tobii.Ocumen.EyeImages
         {
             var pinnedEnc = GCHandle.FromIntPtr(user_data);
             var baseOb = (EyeImageStreamer) pinnedEnc.Target;
-            // The limited stream always carries exactly two eyes. Asking for index 1 creates both
-            // buffers, left at 0 and right at 1.
-            if (baseOb._eyeBuffers.Count != 2)
-            {
-                baseOb.ClearBuffers();
-                baseOb.EnsureBuffersCanHold(1);
-            }
-
-            // These fields are written before the lock is taken, so a reader could see new sizes
-            // while the bytes are still the old ones.
-            baseOb._eyeBuffers[0].Width = image.left.width;
-            baseOb._eyeBuffers[0].Height = image.left.height;
-            baseOb._eyeBuffers[0].Stride = image.left.width;
-            baseOb._eyeBuffers[0].XOffset = 0;
-            baseOb._eyeBuffers[1].Width = image.right.width;
-            baseOb._eyeBuffers[1].Height = image.right.height;
-            baseOb._eyeBuffers[1].Stride = image.right.width;
-            baseOb._eyeBuffers[1].XOffset = 0;
+            // Sizes and bytes change together under the lock, so a reader never sees new sizes
+            // with the old bytes.
             lock (baseOb._bufferLock)
             {
+                // The limited stream always carries exactly two eyes. Asking for index 1 creates
+                // both buffers, left at 0 and right at 1.
+                if (baseOb._eyeBuffers.Count != 2)
+                {
+                    baseOb.ClearBuffers();
+                    baseOb.EnsureBuffersCanHold(1);
+                }
+
+                baseOb._eyeBuffers[0].Width = image.left.width;
+                baseOb._eyeBuffers[0].Height = image.left.height;
+                baseOb._eyeBuffers[0].Stride = image.left.width;
+                baseOb._eyeBuffers[0].XOffset = 0;
+                baseOb._eyeBuffers[1].Width = image.right.width;
+                baseOb._eyeBuffers[1].Height = image.right.height;
+                baseOb._eyeBuffers[1].Stride = image.right.width;
+                baseOb._eyeBuffers[1].XOffset = 0;
                 CopyLimitedImageData(ref image.left, baseOb._eyeBuffers[0]);
                 CopyLimitedImageData(ref image.right, baseOb._eyeBuffers[1]);
                 baseOb._internalTimestamp = image.timestamp_us;
