@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native recording library `ocumen_io` (the recording package's world writer,
- * connector, reader and world view, bound by 001_TobiiOcumen/src/IO/Interop.cs). It exports every
+ * connector, reader and world view, bound by src/IO/Interop.cs). It exports every
  * function Interop.cs declares, with the C# structs' layouts, and keeps recordings in the stream
  * format below. Written from the C# callers and stubs' DESIGN.md; it is not the original library.
  *
