@@ -1,5 +1,0 @@
-using Tobii.XR.Common;
-
-namespace Tobii.Ocumen.IO
-{
-} /// namespace Tobii.Ocumen.IO
