@@ -386,31 +386,31 @@ namespace Tobii.Ocumen.EyeImages
         [MonoPInvokeCallback(typeof(tobii_wearable_limited_image_callback_t))]
         private static void OnLimitedWearableData(ref tobii_wearable_limited_image_t image, IntPtr user_data)
         {
-            var pinnedEnc = GCHandle.FromIntPtr(user_data);
-            var baseOb = (EyeImageStreamer) pinnedEnc.Target;
+            var handle = GCHandle.FromIntPtr(user_data);
+            var streamer = (EyeImageStreamer) handle.Target;
             // Sizes and bytes change together under the lock, so a reader never sees new sizes
             // with the old bytes.
-            lock (baseOb._bufferLock)
+            lock (streamer._bufferLock)
             {
                 // The limited stream always carries exactly two eyes. Asking for index 1 creates
                 // both buffers, left at 0 and right at 1.
-                if (baseOb._eyeBuffers.Count != 2)
+                if (streamer._eyeBuffers.Count != 2)
                 {
-                    baseOb.ClearBuffers();
-                    baseOb.EnsureBuffersCanHold(1);
+                    streamer.ClearBuffers();
+                    streamer.EnsureBuffersCanHold(1);
                 }
 
-                baseOb._eyeBuffers[0].Width = image.left.width;
-                baseOb._eyeBuffers[0].Height = image.left.height;
-                baseOb._eyeBuffers[0].Stride = image.left.width;
-                baseOb._eyeBuffers[0].XOffset = 0;
-                baseOb._eyeBuffers[1].Width = image.right.width;
-                baseOb._eyeBuffers[1].Height = image.right.height;
-                baseOb._eyeBuffers[1].Stride = image.right.width;
-                baseOb._eyeBuffers[1].XOffset = 0;
-                CopyLimitedImageData(ref image.left, baseOb._eyeBuffers[0]);
-                CopyLimitedImageData(ref image.right, baseOb._eyeBuffers[1]);
-                baseOb._internalTimestamp = image.timestamp_us;
+                streamer._eyeBuffers[0].Width = image.left.width;
+                streamer._eyeBuffers[0].Height = image.left.height;
+                streamer._eyeBuffers[0].Stride = image.left.width;
+                streamer._eyeBuffers[0].XOffset = 0;
+                streamer._eyeBuffers[1].Width = image.right.width;
+                streamer._eyeBuffers[1].Height = image.right.height;
+                streamer._eyeBuffers[1].Stride = image.right.width;
+                streamer._eyeBuffers[1].XOffset = 0;
+                CopyLimitedImageData(ref image.left, streamer._eyeBuffers[0]);
+                CopyLimitedImageData(ref image.right, streamer._eyeBuffers[1]);
+                streamer._internalTimestamp = image.timestamp_us;
             }
         }
 
@@ -472,24 +472,24 @@ namespace Tobii.Ocumen.EyeImages
         [MonoPInvokeCallback(typeof(tobii_wearable_diagnostics_image_callback_t))]
         private static void OnDiagnosticsWearableData(ref tobii_wearable_diagnostics_image_t image, IntPtr user_data)
         {
-            var pinnedEnc = GCHandle.FromIntPtr(user_data);
-            var baseOb = (EyeImageStreamer) pinnedEnc.Target;
-            lock (baseOb._bufferLock)
+            var handle = GCHandle.FromIntPtr(user_data);
+            var streamer = (EyeImageStreamer) handle.Target;
+            lock (streamer._bufferLock)
             {
                 CopyDiagnosticsImageData(image.timestamp_system_us, image.image_regions_count, image.image_regions,
-                    image.data_size.ToInt32(), image.data, baseOb);
+                    image.data_size.ToInt32(), image.data, streamer);
             }
         }
 
         [MonoPInvokeCallback(typeof(tobii_wearable_image_callback_t))]
         private static void OnWearableImage(ref tobii_wearable_image_t image, IntPtr user_data)
         {
-            var pinnedEnc = GCHandle.FromIntPtr(user_data);
-            var baseOb = (EyeImageStreamer) pinnedEnc.Target;
-            lock (baseOb._bufferLock)
+            var handle = GCHandle.FromIntPtr(user_data);
+            var streamer = (EyeImageStreamer) handle.Target;
+            lock (streamer._bufferLock)
             {
                 CopyDiagnosticsImageData(image.timestamp_system_us, image.image_regions_count, image.image_regions,
-                    image.data_size.ToInt32(), image.data, baseOb);
+                    image.data_size.ToInt32(), image.data, streamer);
             }
         }
 

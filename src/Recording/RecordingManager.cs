@@ -53,9 +53,9 @@ namespace Tobii.Ocumen.Recording
 
             _startedCoroutines.Clear();
 
-            foreach (var recoder in _recorders)
+            foreach (var recorder in _recorders)
             {
-                recoder.Destroy();
+                recorder.Destroy();
             }
             _recorders.Clear();
 

@@ -58,7 +58,7 @@ namespace Tobii.Ocumen.Recording
                 var entity = collider.gameObject;
                 // Runs before the enabled check so a collider being switched off still emits its
                 // disable event.
-                GetEnabledColliders(lifetimes, collider);
+                UpdateEnabledStateFor(lifetimes, collider);
                 if (!collider.enabled)
                 {
                     continue;
@@ -99,7 +99,7 @@ namespace Tobii.Ocumen.Recording
         /// First sighting emits an event only when the collider starts disabled; later calls emit
         /// only on a change of state.
         /// </summary>
-        private void GetEnabledColliders(List<InstanceLifetime> list, Collider coll)
+        private void UpdateEnabledStateFor(List<InstanceLifetime> list, Collider coll)
         {
             var id = coll.GetInstanceID();
             var isEnabled = coll.enabled && coll.gameObject.activeInHierarchy;

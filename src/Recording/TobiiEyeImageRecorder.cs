@@ -15,7 +15,7 @@ namespace Tobii.Ocumen.Recording
         /// Each camera is written to its own track, starting here and counting up by camera index,
         /// so camera 1 lands on 128.
         /// </summary>
-        private const int EyeImageTrackId = 127;
+        private const int EyeImageTrackId = (int) ImageTrack.EyeImagesStart;
 
         [SerializeField]
         private EyeImageStreamType imageStream = EyeImageStreamType.EyeImage;

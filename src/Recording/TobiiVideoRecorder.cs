@@ -93,14 +93,14 @@ namespace Tobii.Ocumen.Recording
             GCHandle gcHandleEncodedFrameHandler = GCHandle.Alloc(this);
             // This pointer is the userData that FrameCallback turns back into this recorder; the
             // handle has to stay allocated until the loop ends.
-            IntPtr encoderPtr = GCHandle.ToIntPtr(gcHandleEncodedFrameHandler);
+            IntPtr recorderPtr = GCHandle.ToIntPtr(gcHandleEncodedFrameHandler);
 
             // Frames are written from inside EncodedFrames, on the main thread, one callback per
             // frame that is ready.
             while (_running)
             {
                 // Try to output an encoded frame
-                _encoderContext.EncodedFrames(_encoderCallback, encoderPtr);
+                _encoderContext.EncodedFrames(_encoderCallback, recorderPtr);
                 // Poll for native logs that have been written since last
                 Tobii.Video.Encoder.Interop.process_log_messages(OnLogMessage);
 
@@ -186,7 +186,7 @@ namespace Tobii.Ocumen.Recording
         {
             // Resolves the GCHandle allocated in Run, which stays valid only while Run's loop is
             // active.
-            TobiiVideoRecorder recorderBase = (TobiiVideoRecorder)GCHandle.FromIntPtr(userData).Target;
+            TobiiVideoRecorder recorder = (TobiiVideoRecorder)GCHandle.FromIntPtr(userData).Target;
             /* This (0) timestamp will confuse `ocuread`'s time sync algorithm state machine.
              * Review the algorithm implementation before removing this if-block. When this is changed,
              * also remove the same check in `ocuread/src/video.c:decode_process_video_track`. */
@@ -196,9 +196,9 @@ namespace Tobii.Ocumen.Recording
             }
             // The shared descriptor is changed in place for each frame; this is safe because the
             // callback runs on the thread that calls EncodedFrames.
-            recorderBase._videoFrameDescriptor.common_meta = encoded.meta;
-            recorderBase._writer.VideoFrame(recorderBase._userId,
-                ref recorderBase._videoFrameDescriptor, encoded.data);
+            recorder._videoFrameDescriptor.common_meta = encoded.meta;
+            recorder._writer.VideoFrame(recorder._userId,
+                ref recorder._videoFrameDescriptor, encoded.data);
             return 0;
         }
 
