@@ -46,7 +46,7 @@ static class Program
         }
     }
 
-    /// <summary>Jobs 1, 3-12: a session recorded by TobiiRecordingManager, then read back.</summary>
+    /// <summary>A session recorded by TobiiRecordingManager, then read back.</summary>
     static void Record(string folder)
     {
         Application.persistentDataPath = folder;
@@ -83,7 +83,7 @@ static class Program
         Console.WriteLine($"Recording after Space: {manager.IsRecording}");
         recording.SetActive(false);
 
-        // Job 12: a caller's own recorder, handed to RecordingManager.Start with an owner behaviour.
+        // A caller's own recorder, handed to RecordingManager.Start with an owner behaviour.
         var gizmoFile = Path.Combine(folder, "gizmos.ocumen");
         var gizmos = new RecordingManager();
         gizmos.Start(new GameObject("Gizmo owner").AddComponent<SceneDriver>(), 1, new IRecorder[] { new GizmoRecorder() }, gizmoFile);
@@ -116,7 +116,7 @@ static class Program
         scene.Dispose();
     }
 
-    /// <summary>Job 2: TobiiRecordingManager streams to a loopback address, read live over the network.</summary>
+    /// <summary>TobiiRecordingManager streams to a loopback address, read live over the network.</summary>
     static void Stream()
     {
         var scene = Scene.Build();
@@ -160,7 +160,7 @@ static class Program
         scene.Dispose();
     }
 
-    /// <summary>Job 13: calibration with three stimuli in front of the camera.</summary>
+    /// <summary>Calibration with three stimuli in front of the camera.</summary>
     static void Calibrate()
     {
         var scene = Scene.Build();

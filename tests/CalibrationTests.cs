@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Job 13: calibration on the configuration manager's worker thread.</summary>
+    /// <summary>Calibration on the configuration manager's worker thread.</summary>
     public class CalibrationTests : EngineTest
     {
         private class OtherProvider : IEyeTrackingProvider

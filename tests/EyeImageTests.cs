@@ -13,7 +13,7 @@ using Stream = Tobii.Ocumen.EyeImages.EyeImageStreamer.tobii_internal_stream_t;
 
 namespace Tests
 {
-    /// <summary>Job 11 and the bitmap helper: eye images streamed from the device and recorded per camera.</summary>
+    /// <summary>Eye images streamed from the device and recorded per camera; the bitmap helper.</summary>
     public class EyeImageTests : EngineTest
     {
         private IntPtr Device(params Stream[] supported)

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 4 and 5: the advanced eye-tracking and headset pose recorders.</summary>
+    /// <summary>The advanced eye-tracking and headset pose recorders.</summary>
     public class EyeTrackingTests : EngineTest
     {
         private static TobiiXR_AdvancedEyeTrackingData Sample(long device, long system, bool allValid)

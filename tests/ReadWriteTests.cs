@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 14, 15, 16 and 18's math helpers: WorldWriter, WorldConnector, WorldReader, MultipleFiles.</summary>
+    /// <summary>WorldWriter, WorldConnector, WorldReader, MultipleFiles and the math helpers.</summary>
     public class ReadWriteTests : EngineTest
     {
         [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 1, 3 and 6: the recording manager's life cycle, the toggler, frame numbers.</summary>
+    /// <summary>The recording manager's life cycle, the toggler, frame numbers.</summary>
     public class RecordingManagerTests : EngineTest
     {
         [Fact]

@@ -14,7 +14,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests
 {
-    /// <summary>Jobs 7, 8, 9, 12 and 18: colliders, meshes, controllers, gizmos and the mesh and enum helpers.</summary>
+    /// <summary>Colliders, meshes, controllers, gizmos and the mesh and enum helpers.</summary>
     public class SceneRecorderTests : EngineTest
     {
         public sealed class Owner : MonoBehaviour

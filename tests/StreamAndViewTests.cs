@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 2 and 17: a session streamed over TCP and read live; the world view at a scrubbed time.</summary>
+    /// <summary>A session streamed over TCP and read live; the world view at a scrubbed time.</summary>
     public class StreamAndViewTests : EngineTest
     {
         [Fact]

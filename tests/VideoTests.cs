@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Job 10: the video recorder, VideoEncoder and the encoder bindings over the GPU encoder.</summary>
+    /// <summary>The video recorder, VideoEncoder and the encoder bindings over the GPU encoder.</summary>
     public class VideoTests : EngineTest
     {
         private static TobiiRecordingManager RecordVideo(int vendor)

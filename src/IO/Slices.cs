@@ -134,7 +134,7 @@ namespace Tobii.Ocumen.IO
                 // The stride is the marshalled size, which must match the native element size. For
                 // a 24-byte frame, i = 3 reads at data + 72.
                 var s = Marshal.SizeOf(typeof(VideoFrame));
-                return Marshal.PtrToStructure<VideoFrame>(new IntPtr(((IntPtr)data).ToInt64() + (i * s)));
+                return Marshal.PtrToStructure<VideoFrame>(new IntPtr(data.ToInt64() + (i * s)));
             }
         }
 
