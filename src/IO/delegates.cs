@@ -8,11 +8,11 @@ namespace Tobii.Ocumen.IO
     /// Cdecl is set so native code calls these delegates with the right convention.
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate void DataCallback(Sliceu8 x0);
+    public delegate void DataCallback(Sliceu8 data);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate void ErrorCallback(Error x0, System.IntPtr x1);
+    public delegate void ErrorCallback(Error error, System.IntPtr error_ctx);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate void LogCallback(LogMessage x0);
+    public delegate void LogCallback(LogMessage message);
 } /// namespace Tobii.Ocumen.IO
